@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Scout.Core.Database;
 using Scout.Ui.Settings;
 using Scout.Ui.Home;
-using Scout.Core.App;
 using Scout.Core.Bus;
 
 namespace Scout

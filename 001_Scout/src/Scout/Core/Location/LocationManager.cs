@@ -11,18 +11,6 @@ using static ReactiveUI.RxApp;
 namespace Scout.Core.Location
 {
     /// <summary>
-    /// Gps status
-    /// </summary>
-    public enum GpsStatus
-    {
-        OK = 0,
-        ACCURACY_LOW = 1,
-        NO_POSITION = 2,
-        NOT_GRANTED = 3,
-        DISABLED = 4
-    }
-
-    /// <summary>
     /// Location manager
     /// </summary>
     public sealed class LocationManager
@@ -76,11 +64,11 @@ namespace Scout.Core.Location
                         // example, 700 m is OK on iOS but ACCURACY_LOW on Android.
                         if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
                         {
-                            emitter.OnNext((double)accuracy < 1000 ? GpsStatus.OK : GpsStatus.ACCURACY_LOW);
+                            emitter.OnNext((double)accuracy < 1000 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
                         }
                         else
                         {
-                            emitter.OnNext((double)accuracy < 500 ? GpsStatus.OK : GpsStatus.ACCURACY_LOW);
+                            emitter.OnNext((double)accuracy < 500 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
                         }
                     }
                     else

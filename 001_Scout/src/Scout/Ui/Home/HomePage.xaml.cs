@@ -3,8 +3,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using ReactiveUI;
-using Scout.Container;
-using Scout.Core.Camera;
 using Scout.Core.Compass;
 using Scout.Core.Firebase;
 using Scout.Core.Location;

@@ -4,15 +4,9 @@ using System.Threading.Tasks;
 using Plugin.AudioRecorder;
 using Plugin.Geolocator;
 using ReactiveUI;
-using Scout.Audio;
-using Scout.Common;
 using Scout.Component;
 using Scout.Core.Bus;
-using Scout.Core.Common;
 using Scout.Core.Compass;
-using Scout.Data;
-using Scout.Data.Models;
-using Scout.Utils;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -21,9 +15,6 @@ namespace Scout.Ui.Survey
 {
     public partial class SurveyFormPage : BasePage
     {
-        string photoName;
-        bool isDoubleTap;
-
 
 		/// <summary>
 		/// Worklist values are deleted before the page is dismissed and popped, so the next record
@@ -61,12 +52,12 @@ namespace Scout.Ui.Survey
 
 		async void OnTakePhotoReplacementClicked()
 		{
-			await TakePhoto(updatePhoto: true);
+			await TakePhoto(isDestructive: true);
 		}
 
 		async void OnPickPhotoReplacementClicked()
 		{
-			await PickPhoto(updatePhoto: true);
+			await PickPhoto(isDestructive: true);
 		}
 
 		async void OnTakePhotoGalleryReplacementClicked()

@@ -6,13 +6,10 @@ using System.Reactive.Threading.Tasks;
 using Scout.Core.Audio;
 using Scout.Core.Bus;
 using Scout.Core.Compass;
-using Scout.Core.Const;
 using Scout.Core.File;
 using Scout.Logic.Survey;
-using Scout.Logic.Survey.Extension;
 using Scout.Logic.Tour;
 using Scout.Logic.WorkList;
-using Scout.Ui.Admin;
 using ReactiveUI;
 using Scout.Core.Firebase;
 using Xamarin.Essentials;
@@ -80,22 +77,22 @@ namespace Scout.Ui.Survey
                     imgContainer.GestureRecognizers.Add(new TapGestureRecognizer
                     {
                         NumberOfTapsRequired = 1,
-                        Command = new Command(async () => await TakePhoto(advancedLayout: true))
+                        Command = new Command(async () => await TakePhoto(isDestructive: true))
                     });
                     imgContainer.GestureRecognizers.Add(new TapGestureRecognizer
                     {
                         NumberOfTapsRequired = 2,
-                        Command = new Command(async () => await PickPhoto(advancedLayout: true))
+                        Command = new Command(async () => await PickPhoto(isDestructive: true))
                     });
                     btnPhoto.GestureRecognizers.Add(new TapGestureRecognizer
                     {
                         NumberOfTapsRequired = 1,
-                        Command = new Command(async () => await TakePhoto(advancedLayout: photoName != null))
+                        Command = new Command(async () => await TakePhoto(isDestructive: photoName != null))
                     });
                     btnPhoto.GestureRecognizers.Add(new TapGestureRecognizer
                     {
                         NumberOfTapsRequired = 2,
-                        Command = new Command(async () => await PickPhoto(advancedLayout: photoName != null))
+                        Command = new Command(async () => await PickPhoto(isDestructive: photoName != null))
                     });
                     break;
                 case Device.iOS:

@@ -16,7 +16,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Scout.Ui.Tour
 {
-    [XamlFilePath("Ui/Tour/TourFormPage.xaml")]
     public partial class TourFormPage : BasePage
     {
         TourManager tourManager = new TourManager();
