@@ -210,7 +210,7 @@ namespace Xamarin.Forms.Platform.Android
         List<string> Lines(Element element)
         {
             var lines = new List<string>();
-            if (element == null || element is VisualElement v && !v.IsVisible) return lines;
+            if (element == null || element is VisualElement v && (!v.IsVisible || v.HeightRequest == 0)) return lines;
             string token = null;
             switch (element)
             {
@@ -256,7 +256,11 @@ namespace Xamarin.Forms.Platform.Android
                     return lines;
                 case Grid grid:
                     foreach (var row in grid.Children.GroupBy(Grid.GetRow).OrderBy(r => r.Key))
-                        Join(lines, row.OrderBy(Grid.GetColumn).SelectMany(Lines));
+                    {
+                        var parts = row.OrderBy(Grid.GetColumn).Select(Lines).ToList();
+                        if (parts.Any(c => c.Count > 1)) lines.AddRange(parts.SelectMany(c => c));
+                        else Join(lines, parts.SelectMany(c => c));
+                    }
                     break;
                 case StackLayout stack when stack.Orientation == StackOrientation.Horizontal:
                     Join(lines, stack.Children.SelectMany(Lines));
