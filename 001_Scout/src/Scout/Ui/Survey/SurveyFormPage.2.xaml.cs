@@ -256,7 +256,7 @@ namespace Scout.Ui.Survey {
                 return;
             }
 
-            if (photoName != null) FileUtils.DeleteFile(photoName);
+            if (photoName != null) FileUtils.DeleteFile(FileUtils.GetPhotoPath(photoName));
             // Each capture gets a fresh name. The copy in the images directory becomes the file
             // the survey refers to, and the plugin's temporary file is then deleted.
             photoName = FileUtils.GeneratePhotoName();
@@ -350,7 +350,7 @@ namespace Scout.Ui.Survey {
                 return;
             }
 
-            if (photoName != null) FileUtils.DeleteFile(photoName);
+            if (photoName != null) FileUtils.DeleteFile(FileUtils.GetPhotoPath(photoName));
             photoName = FileUtils.GeneratePhotoName();
             var filePath = DependencyService.Get<IFileHelper>().CopyFile(FileUtils.GetImagesDirectory(), file.Path,
                 photoName, true);
@@ -558,7 +558,7 @@ namespace Scout.Ui.Survey {
                                    !string.IsNullOrEmpty(recordName) || (isManualLocation && location != null);
             if (!isValid)
             {
-                isValid = await GetNumberOfElementsWorkList() != 0;
+                isValid = await GetNumberOfWorkListItems() != 0;
             }
 
             return isValid;
@@ -574,7 +574,7 @@ namespace Scout.Ui.Survey {
                           string.IsNullOrEmpty(recordName) && !isManualLocation;
             if (isEmpty)
             {
-                isEmpty = await GetNumberOfElementsWorkList() == 0;
+                isEmpty = await GetNumberOfWorkListItems() == 0;
             }
 
             return isEmpty;

@@ -406,7 +406,9 @@ namespace Scout.Ui.Survey
                 return (T)value;
             }
 
-            return (T)Application.Current.Resources[key];
+            // An OnPlatform resource, such as the font, gives its value for this platform.
+            var resource = Application.Current.Resources[key];
+            return resource is OnPlatform<T> onPlatform ? onPlatform : (T)resource;
         }
 
         private Label CreateToast(string text, string backgroundKey, string fontFamily)

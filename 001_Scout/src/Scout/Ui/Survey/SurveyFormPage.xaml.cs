@@ -231,9 +231,8 @@ namespace Scout.Ui.Survey
             // current one.
             PrepareUI(Dismiss == default(Action) ? new Location() : location);
 
-            // Dismiss runs after the form has been reset, so the caller always finds a cleared
-            // form.
-            Dismiss?.Invoke();
+            // The form closes after it has been reset, so the caller always finds a cleared form.
+            OnBackButtonClicked();
         }
 
         private void PrepareUI(Location location)

@@ -161,7 +161,7 @@ namespace Scout.Ui.WorkList
                                         }).DisposeWith(disposables);
                             }
                         })
-                        .Subscribe().DisposeWith(disposables);
+                        .Subscribe(_ => LoadData()).DisposeWith(disposables);
 
                 }).DisposeWith(disposables);
             }
