@@ -26,6 +26,7 @@ namespace Scout.Tests
             Environment.SetEnvironmentVariable("SCOUT_COMPASS", compass);
             Environment.SetEnvironmentVariable("SCOUT_CAMERA", camera);
             Environment.SetEnvironmentVariable("SCOUT_SDK", sdk);
+            Android.App.Application.Context.StopService(new Android.Content.Intent(null, typeof(Droid.Services.ItineraryService)));
             if (!started) File.Delete(Path.Combine(StandIn.Phone.Files, "Databases", "ScoutSQLite.db3"));
             var db = started ? Scout.App.Database.DbConnection : null;
             if (started) foreach (var table in new[] { typeof(TourEntity), typeof(SurveyEntity), typeof(SurveyWorkListEntity), typeof(ItineraryEntity),
@@ -46,15 +47,30 @@ namespace Scout.Tests
         static bool started;
 
         /// <summary>A first start answered up to the home page, with location granted.</summary>
-        public static void StartAtHome()
+        public static void StartAtHome(string gps = null, string compass = null, string camera = null, string sdk = null)
         {
-            Wipe(Environment.GetEnvironmentVariable("SCOUT_GPS"), Environment.GetEnvironmentVariable("SCOUT_COMPASS"),
-                Environment.GetEnvironmentVariable("SCOUT_CAMERA"), Environment.GetEnvironmentVariable("SCOUT_SDK"));
-            Xamarin.Essentials.Preferences.Set("Permission.LocationAlways", "Granted");
+            Wipe(gps, compass, camera, sdk);
+            Grant("LocationAlways");
             Xamarin.Essentials.Preferences.Set("VersionTracking.Versions", "1.0");
             Start();
             Answer("Infos géolocalisation", "Ok");
         }
+
+        public static void Grant(params string[] permissions)
+        {
+            foreach (var permission in permissions) Xamarin.Essentials.Preferences.Set("Permission." + permission, "Granted");
+        }
+
+        /// <summary>A start on the visit's page.</summary>
+        public static void OpenVisit(string name)
+        {
+            Start();
+            Answer("Infos géolocalisation", "Ok");
+            Send("tap " + Number(name));
+            WaitFor("LA VISITE]");
+        }
+
+        public static int Count<T>() where T : new() => Scout.App.Database.DbConnection.Table<T>().CountAsync().Result;
 
         public static string Text => Screen.Current.Text;
 

@@ -13,8 +13,6 @@ namespace Scout.Tests
 {
     public class VisitTests
     {
-        static int Count<T>() where T : new() => Scout.App.Database.DbConnection.Table<T>().CountAsync().Result;
-
         [Fact]
         public void VisitsAreCreatedWithTheOperatorRememberedOpenedAndListedNewestFirst()
         {
@@ -38,10 +36,11 @@ namespace Scout.Tests
             Tap("VALIDER");
             WaitFor("== Sud ==");
             Send("back");
-            var home = WaitFor(": Nord");
+            var home = WaitFor(": Sud");
             Assert.True(home.IndexOf(": Sud") < home.IndexOf(": Nord"), home);
             Send("tap " + Number("Nord"));
-            Assert.Contains("Créée le", WaitFor("== Nord =="));
+            WaitFor("== Nord ==");
+            WaitFor("Créée le");
         }
 
         [Fact]
@@ -70,10 +69,7 @@ namespace Scout.Tests
             new ItineraryManager().CreateItinerary("i1", tourId, DateTime.Now, new Plugin.Geolocator.Abstractions.Position { Latitude = 48, Longitude = 2 }).Wait();
             var tour = tours.LoadTour(tourId).Wait();
             tours.SaveTour(tour).Wait();
-            Start();
-            Answer("Infos géolocalisation", "Ok");
-            Send("tap " + Number("Nord"));
-            WaitFor("CONTINUER LA VISITE");
+            OpenVisit("Nord");
             Tap("Supprimer");
             Answer("Supprimer la visite ?", "Valider");
             WaitFor("Vous n'avez pas encore de visite");
