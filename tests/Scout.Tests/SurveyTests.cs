@@ -90,6 +90,8 @@ namespace Scout.Tests
             WaitFor("[x]");
             Send("back");
             WaitFor("Valeurs métier");
+            // At a person's pace: the page saves its ticks without waiting for the writes to end.
+            Thread.Sleep(1000);
             Send("back");
             WaitFor("| Porte / Cassée");
             Tap("TERMINER");
