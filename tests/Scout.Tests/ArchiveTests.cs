@@ -21,12 +21,8 @@ namespace Scout.Tests
         /// <summary>A visit with a two-level work list, two surveys (the second saved first) and a route point.</summary>
         static void SeedVisit()
         {
-            var lists = new WorkListManager();
-            lists.CreateWorkList(new WorkListJSON { Id = "wl", Name = "Bâtiment", CreatedDate = DateTime.Now }).Wait();
-            lists.CreateElementWorkList("wl", "e1", null, "Porte", TypeElementWorkList.Categorie, true, 1).Wait();
-            lists.CreateElementWorkList("wl", "e11", "e1", "Cassée", TypeElementWorkList.CheckBox, false, 1).Wait();
             var tours = new TourManager();
-            var tourId = tours.CreateTour("Anne", "Nord", "wl").Wait();
+            var tourId = tours.CreateTour("Anne", "Nord", SeedWorkList()).Wait();
             File.WriteAllText(FileUtils.GetPhotoPath("p.jpg"), "jpeg");
             File.WriteAllText(FileUtils.GetRecordPath("r.wav"), "wav");
             var surveys = new SurveyManager();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Scout.Logic.Itinerary;
@@ -68,6 +69,17 @@ namespace Scout.Tests
             Answer("Infos géolocalisation", "Ok");
             Send("tap " + Number(name));
             WaitFor("LA VISITE]");
+        }
+
+        /// <summary>A two-level work list: Porte (Cassée), Fenêtre.</summary>
+        public static string SeedWorkList()
+        {
+            var lists = new WorkListManager();
+            lists.CreateWorkList(new WorkListJSON { Id = "wl", Name = "Bâtiment", CreatedDate = DateTime.Now }).Wait();
+            lists.CreateElementWorkList("wl", "e1", null, "Porte", TypeElementWorkList.Categorie, true, 1).Wait();
+            lists.CreateElementWorkList("wl", "e11", "e1", "Cassée", TypeElementWorkList.CheckBox, false, 1).Wait();
+            lists.CreateElementWorkList("wl", "e2", null, "Fenêtre", TypeElementWorkList.CheckBox, false, 2).Wait();
+            return "wl";
         }
 
         public static int Count<T>() where T : new() => Scout.App.Database.DbConnection.Table<T>().CountAsync().Result;

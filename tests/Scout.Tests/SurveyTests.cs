@@ -27,16 +27,6 @@ namespace Scout.Tests
             WaitFor("Nouveau relevé  (1)");
         }
 
-        static string SeedWorkList()
-        {
-            var lists = new WorkListManager();
-            lists.CreateWorkList(new WorkListJSON { Id = "wl", Name = "Bâtiment", CreatedDate = DateTime.Now }).Wait();
-            lists.CreateElementWorkList("wl", "e1", null, "Porte", TypeElementWorkList.Categorie, true, 1).Wait();
-            lists.CreateElementWorkList("wl", "e11", "e1", "Cassée", TypeElementWorkList.CheckBox, false, 1).Wait();
-            lists.CreateElementWorkList("wl", "e2", null, "Fenêtre", TypeElementWorkList.CheckBox, false, 2).Wait();
-            return "wl";
-        }
-
         [Fact]
         public void ASurveyWithCameraPhotoCommentAndPositionIsSaved()
         {
