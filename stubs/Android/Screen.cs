@@ -245,14 +245,12 @@ namespace Xamarin.Forms.Platform.Android
                     if (indicator.IsRunning) token = "(loading...)";
                     break;
                 case ListView list:
+                    Renderer(list);
                     var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
-                    var number = Number(list, "list");
+                    targets.Add(list);
+                    var number = targets.Count;
                     for (var i = 0; i < cells.Count; i++)
-                    {
-                        var cell = cells[i] as ViewCell;
-                        Renderer(list);
-                        lines.Add($"{number.Split(':')[0]}.{i + 1}: " + string.Join("  ", Lines(cell?.View)));
-                    }
+                        lines.Add($"{number}.{i + 1}: " + string.Join("  ", Lines((cells[i] as ViewCell)?.View)));
                     return lines;
                 case Grid grid:
                     foreach (var row in grid.Children.GroupBy(Grid.GetRow).OrderBy(r => r.Key))
