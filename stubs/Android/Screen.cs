@@ -156,8 +156,6 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
-        public Application Application => application;
-
         internal void Crash(Exception ex)
         {
             StandIn.Phone.Log("crash.log", ex.ToString());

@@ -108,12 +108,10 @@ namespace Plugin.Media.Abstractions
         public CameraDevice DefaultCamera { get; set; }
     }
 
-    public class MediaFile : IDisposable
+    public class MediaFile
     {
         public MediaFile(string path) => Path = path;
         public string Path { get; }
-        public Stream GetStream() => File.OpenRead(Path);
-        public void Dispose() { }
     }
 
     public interface IMedia
@@ -228,7 +226,6 @@ namespace Plugin.FilePicker.Abstractions
     {
         public FileData(string filePath) => FilePath = filePath;
         public string FilePath { get; }
-        public string FileName => Path.GetFileName(FilePath);
     }
 
     public interface IFilePicker

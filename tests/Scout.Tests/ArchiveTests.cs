@@ -72,7 +72,8 @@ namespace Scout.Tests
             Tap("Exporter la visite");
             Answer("Export réussi", "Ok");
             var published = Directory.GetFiles(Path.Combine(Device, "Download", "Scout"));
-            Assert.Matches(@"_Anne_Nord\.SCOUT\.zip$", Assert.Single(published));
+            var created = Scout.App.Database.DbConnection.Table<TourEntity>().FirstAsync().Result.CreatedDate;
+            Assert.Equal($"{created:yyyy-MM-dd_HHmmss}_Anne_Nord.SCOUT.zip", Path.GetFileName(Assert.Single(published)));
             using (var zip = ZipFile.OpenRead(published[0])) Assert.Equal(6, zip.Entries.Count);
         }
 

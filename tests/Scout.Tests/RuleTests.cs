@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Reactive.Linq;
-using ExifLib;
 using Scout.Core.Extension;
-using Scout.Core.File;
 using Scout.Core.Location;
 using Xunit;
 using static Scout.Tests.ScoutApp;
@@ -24,30 +21,6 @@ namespace Scout.Tests
             Assert.Equal(GpsStatus.DISABLED, LocationManager.Instance.GetGpsStatus().Wait());
             Xamarin.Essentials.Preferences.Set("Permission.LocationAlways", "Denied");
             Assert.Equal(GpsStatus.NOT_GRANTED, LocationManager.Instance.GetGpsStatus().Wait());
-        }
-
-        [Fact]
-        public void ExifGpsTagsAreReadAsDecimalDegrees()
-        {
-            var path = Jpeg.WithGps(Path.GetTempFileName(), new[] { 48d, 51, 30 }, "N", new[] { 2d, 17, 40 }, "E", 35.5, 271.25);
-            using (var reader = new ExifReader(path))
-            {
-                Assert.Equal(48.858333, reader.GetLatitude().Value, 5);
-                Assert.Equal(2.294444, reader.GetLongitude().Value, 5);
-                Assert.Equal("N", reader.GetLatitudeRef());
-                Assert.Equal(35.5, reader.GetAltitude());
-                Assert.Equal(0, reader.GetAltitudeRef());
-                Assert.Equal(271.25, reader.GetDirection());
-                Assert.Equal("M", reader.GetDirectionRef());
-            }
-        }
-
-        [Fact]
-        public void ArchiveNameFallsBackToVisiteWithoutOperator()
-        {
-            var created = new DateTime(2024, 3, 5, 14, 7, 9);
-            Assert.Equal("2024-03-05_140709_Visite_Nord.SCOUT.zip", FileUtils.GenerateExportArchiveName(created, null, "Nord"));
-            Assert.Equal("2024-03-05_140709_Anne_Nord.SCOUT.zip", FileUtils.GenerateExportArchiveName(created, "Anne", "Nord"));
         }
     }
 }

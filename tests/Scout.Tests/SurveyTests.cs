@@ -60,6 +60,11 @@ namespace Scout.Tests
             Tap("play_record");
             Assert.Contains("stop_record", WaitFor("00:01"));
             WaitFor("play_record");
+            // Played to its end: one tap plays it again.
+            Tap("play_record");
+            Assert.Contains("<stop_record>  0/", WaitFor("stop_record"));
+            Assert.Contains("stop_record", WaitFor("00:01"));
+            WaitFor("play_record");
             Tap("TERMINER");
             WaitFor("CONTINUER LA VISITE");
             var record = FileUtils.GetRecordPath(Surveys().Single().AudioFileName);
@@ -167,11 +172,14 @@ namespace Scout.Tests
         public void ARefusedCameraPermissionGivesItsAlert()
         {
             StartAtHome(Gps, camera: Path.GetTempFileName());
+            Grant("StorageWrite");
             OpenForm();
             Tap("Ajoutez une photo");
             Answer("Autoriser Scout à prendre des photos", "Refuser");
             Answer("Permission requise", "Plus tard");
-            Assert.Contains("photo_grey", WaitFor("Nouveau relevé"));
+            Assert.DoesNotContain("[camera]", WaitFor("Nouveau relevé"));
+            var images = Path.Combine(StandIn.Phone.Files, "Images");
+            Assert.False(Directory.Exists(images) && Directory.EnumerateFiles(images).Any());
         }
     }
 }

@@ -5,8 +5,8 @@ using System.Threading;
 namespace Scout.Core.Audio
 {
     /// <summary>
-    /// Wraps one recorder and one player. The state flags reflect requests, not confirmed device
-    /// state.
+    /// Wraps one recorder and one player. IsRecording reflects requests; IsPlaying is also cleared
+    /// when the player reports it finished.
     /// </summary>
     public class AudioManager
     {
@@ -24,6 +24,7 @@ namespace Scout.Core.Audio
             };
 
             this.player = new AudioPlayer();
+            this.player.FinishedPlaying += SetOnPlayerFinihedListerner;
         }
 
         public bool IsRecording { get; private set; }
@@ -115,6 +116,7 @@ namespace Scout.Core.Audio
 
         public void SetOnPlayerFinihedListerner(object sender, EventArgs e)
         {
+            this.IsPlaying = false;
         }
     }
 }
