@@ -41,6 +41,8 @@ namespace Scout.Tests
         /// <summary>A start of the app as Android's launcher does it.</summary>
         public static void Start()
         {
+            // ReactiveUI as in the program: its main thread scheduler is the UI loop on every thread, not only the runner's.
+            Splat.ModeDetector.OverrideModeDetector(Splat.ModeDetection.Mode.Run);
             Screen.Launch(typeof(Droid.MainActivity).Assembly);
             started = true;
         }
