@@ -586,7 +586,7 @@ internal static class MarkerReveal
         int multiplier = 1;
         // The area's two-dimensional position maps to world x and z at height zero.
         Vector3 worldPos = new(area.position.x, 0, area.position.y);
-        Quaternion rotation = new();
+        Quaternion rotation = Quaternion.identity;
         Vector3 scale = Vector3.one;
 
         GameObject? spawned = info.SpawnObject(ref context, ref multiplier, ref worldPos, ref rotation, ref scale, null, false);

@@ -784,7 +784,7 @@ namespace AskaScout
             int scale = RenderSize / ChunkSize;
             _readback.ReadPixels(new Rect(0, 0, chunk.Width * scale, chunk.Height * scale), 0, 0, false);
             var data = _readback.GetRawTextureData<byte>();
-            pass.Plan.CopyChunk(new ReadOnlySpan<byte>(data.m_Buffer, data.m_Length), WorldLongSide, chunk, pass.Image);
+            pass.Plan.CopyChunk(new ReadOnlySpan<byte>(data.m_Buffer, data.m_Length), RenderSize, chunk, pass.Image);
         }
 
         // Draws the icons and writes PngPath through a temporary file. On the worker.

@@ -63,9 +63,9 @@ public static class LocalPlayerTool
             throw new ArgumentNullException(nameof(log));
         }
 
-        // A duplicate name means the child is not missing (Attach's Find returns it) but its components are - AddComponent
-        // does not re-run on an existing object - and the bundle loses a tool with no diagnostic.
-        if (string.IsNullOrEmpty(objectName))
+        // A duplicate name is refused: its child would not be missing (Attach's Find returns it) but its components would -
+        // AddComponent does not re-run on an existing object - and the bundle would lose a tool with no diagnostic.
+        if (string.IsNullOrEmpty(objectName) || Registrations.Exists(r => r.ObjectName == objectName))
         {
             throw new ArgumentException("objectName is required and must be unique to this mod.", nameof(objectName));
         }
