@@ -309,6 +309,9 @@ namespace Android.Media
     {
         public int Duration { get; private set; }
 
+        /// <summary>A read header holds no native player.</summary>
+        public void Release() { }
+
         public static MediaPlayer Create(Content.Context context, Net.Uri uri)
         {
             using (var reader = new BinaryReader(File.OpenRead(uri.Path)))

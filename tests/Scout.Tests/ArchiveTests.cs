@@ -78,6 +78,24 @@ namespace Scout.Tests
         }
 
         [Fact]
+        public void SurveysSharingANumberAreAllExported()
+        {
+            StartAtHome();
+            Grant("StorageWrite");
+            var tours = new TourManager();
+            var tourId = tours.CreateTour("Anne", "Nord").Wait();
+            var surveys = new SurveyManager();
+            foreach (var comment in new[] { "a", "b" })
+                surveys.CreateSurvey(tourId, 1, null, comment, null, null, null, new List<ValueElementWorkListEntity>()).Wait();
+            tours.SaveTour(tours.LoadTour(tourId).Wait()).Wait();
+            OpenVisit("Nord");
+            Tap("Exporter la visite");
+            Answer("Export réussi", "Ok");
+            using (var zip = ZipFile.OpenRead(Directory.GetFiles(Path.Combine(Device, "Download", "Scout")).Single()))
+                Assert.Equal(2, JArray.Parse(new StreamReader(zip.GetEntry("Releves.json").Open()).ReadToEnd()).Count);
+        }
+
+        [Fact]
         public void AVisitWithoutSurveyIsNotShared()
         {
             StartAtHome();

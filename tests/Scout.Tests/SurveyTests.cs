@@ -181,5 +181,29 @@ namespace Scout.Tests
             var images = Path.Combine(StandIn.Phone.Files, "Images");
             Assert.False(Directory.Exists(images) && Directory.EnumerateFiles(images).Any());
         }
+
+        [Fact]
+        public void ARefusedPermissionSentToTheSettingsStartsNoRecordingCameraOrGallery()
+        {
+            StartAtHome(Gps, camera: Path.GetTempFileName());
+            Grant("StorageWrite");
+            OpenForm();
+            Tap("Enregistrer");
+            Answer("Autoriser Scout à enregistrer des contenus audio", "Refuser");
+            Answer("Permission requise", "Paramètres");
+            Thread.Sleep(500);
+            Assert.Contains("[Enregistrer]", Text);
+            Assert.Empty(Directory.GetFiles(FileUtils.GetDirPath(FileUtils.GetRecordsDirectory())));
+            Tap("Ajoutez une photo");
+            Answer("Autoriser Scout à prendre des photos", "Refuser");
+            Answer("Permission requise", "Paramètres");
+            Thread.Sleep(500);
+            Assert.DoesNotContain("[camera]", Text);
+            Send("tap2 " + Number("Ajoutez une photo"));
+            Answer("Autoriser Scout à accéder aux photos de votre appareil", "Refuser");
+            Answer("Permission requise", "Paramètres");
+            Thread.Sleep(500);
+            Assert.DoesNotContain("Galerie", Text);
+        }
     }
 }

@@ -54,12 +54,19 @@ namespace Scout.Tests
         }
 
         [Fact]
-        public void AFileThatIsNotAWorkListGivesTheErrorAlert()
+        public void AFileThatIsNotANewWorkListGivesTheErrorAlert()
         {
             OpenWorkLists();
             Import(@"{""NomListe"": ");
             Answer("Scout", "Ok");
             Assert.Equal(0, Count<WorkListEntity>());
+            Import(WorkList);
+            WaitFor("Bâtiment");
+            Import("");
+            Answer("Scout", "Ok");
+            Import(WorkList.Replace("Bâtiment", "Bâtiment 2"));
+            Answer("Scout", "Ok");
+            Assert.Equal(1, Count<WorkListEntity>());
         }
 
         [Fact]

@@ -14,10 +14,12 @@ namespace Scout.Droid.DependencyServices
         public double GetDuration(string filePath)
         {
             Uri fileUri = Android.Net.Uri.Parse(filePath);
-            // Each call creates a new player and replaces the field.
+            // Each call releases the previous player, then creates a new one in the field.
+            mediaPlayer?.Release();
             mediaPlayer = Android.Media.MediaPlayer.Create(CrossCurrentActivity.Current.Activity, fileUri);
 
-            return (double)mediaPlayer.Duration / 1000;
+            // A file the player cannot read gives no player, and a length of 0.
+            return mediaPlayer == null ? 0 : (double)mediaPlayer.Duration / 1000;
         }
     }
 }

@@ -163,7 +163,7 @@ namespace Scout.Droid.DependencyServices
                 return string.Empty;
             }
 
-            // With overwrite false an existing destination is still truncated by File.Create.
+            // With overwrite false an existing destination makes the copy throw, as File.Copy does.
             if (overwrite && System.IO.File.Exists(destinationFile))
             {
                 System.IO.File.Delete(destinationFile);
@@ -171,7 +171,7 @@ namespace Scout.Droid.DependencyServices
 
             // ReadWrite sharing lets the copy open a source that another handle is still writing.
             using (System.IO.FileStream sourceStream = System.IO.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-            using (System.IO.FileStream destinationStream = System.IO.File.Create(destinationFile))
+            using (System.IO.FileStream destinationStream = new System.IO.FileStream(destinationFile, overwrite ? System.IO.FileMode.Create : System.IO.FileMode.CreateNew))
             {
                 sourceStream.CopyTo(destinationStream);
             }
@@ -205,7 +205,7 @@ namespace Scout.Droid.DependencyServices
             }
 
             using (System.IO.FileStream sourceStream = System.IO.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-            using (System.IO.FileStream destinationStream = System.IO.File.Create(destinationFile))
+            using (System.IO.FileStream destinationStream = new System.IO.FileStream(destinationFile, overwrite ? System.IO.FileMode.Create : System.IO.FileMode.CreateNew))
             {
                 sourceStream.CopyTo(destinationStream);
             }

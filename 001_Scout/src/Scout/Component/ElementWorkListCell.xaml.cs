@@ -103,10 +103,7 @@ namespace Scout.Component
 
         private void BtnVoirSousItems_Clicked(object sender, EventArgs e)
         {
-            if (OnClickBtnVoirSousItem != null)
-            {
-                OnClickBtnVoirSousItem.BeginInvoke(this, EventArgs.Empty, null, null);
-            }
+            OnClickBtnVoirSousItem?.Invoke(this, EventArgs.Empty);
         }
 
         public ElementWorkListCell()
@@ -125,14 +122,16 @@ namespace Scout.Component
             // back to the checkbox; an unchanged value raises no further CheckedChanged, so this
             // does not loop.
             IsChecked = e.Value;
-            if (OnCheckStateChanged != null)
-            {
-                OnCheckStateChanged.BeginInvoke(this, EventArgs.Empty, null, null);
-            }
+            OnCheckStateChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void OnGrilleLabelCheckBoxClicked()
         {
+            // A row whose checkbox is hidden cannot be ticked.
+            if (!CanCheck)
+            {
+                return;
+            }
             bool isChecked = checkBoxItem.IsChecked;
             // Toggling the checkbox raises CheckedChanged, so a row tap updates IsChecked and
             // raises OnCheckStateChanged the same way a direct checkbox tap does.

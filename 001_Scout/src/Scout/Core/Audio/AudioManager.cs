@@ -78,10 +78,13 @@ namespace Scout.Core.Audio
                 this.IsPlaying = true;
 
                 this.player.Play(filePath);
+                this.Cts?.Dispose();
                 this.Cts = new CancellationTokenSource();
                 if (this.OnPlayerFinished != null) {
-                    // The handler is added on every start and removed in StopPlayer. Removal works
-                    // only if OnPlayerFinished is still the same delegate.
+                    // The handler is removed before it is added, so a start after a natural finish
+                    // does not add it twice; StopPlayer removes it too. Removal works only if
+                    // OnPlayerFinished is still the same delegate.
+                    this.player.FinishedPlaying -= OnPlayerFinished;
                     this.player.FinishedPlaying += OnPlayerFinished;
                 }
             }

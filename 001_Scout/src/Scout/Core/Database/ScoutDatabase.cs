@@ -53,8 +53,8 @@ namespace Scout.Core.Database
         #region Constructor
         public ScoutDatabase()
         {
-            // Not awaited, so the constructor returns before table creation finishes.
-            InitializeAsync().SafeFireAndForget(false);
+            // Waited for, so no query runs before the tables exist, and a failure reaches the caller.
+            InitializeAsync().GetAwaiter().GetResult();
         }
         #endregion
 

@@ -90,8 +90,8 @@ namespace Scout.Core.Export
                 {
                     var sortedSurveyJsonList = new List<Logic.Survey.SurveyJSON>();
                     var index = 0;
-                    // Orders entries by Index by scanning for 0, 1, 2 and so on, and takes the
-                    // first entry found for each index. Example: indexes 2, 0, 1 are written as 0,
+                    // Orders entries by Index by scanning for 0, 1, 2 and so on, and takes every
+                    // entry found for each index. Example: indexes 2, 0, 1 are written as 0,
                     // 1, 2 after three passes. A gap such as 0, 5 only costs extra passes. With no
                     // surveys the list is empty and the loop never runs.
                     while (sortedSurveyJsonList.Count != surveysJSON.Count)
@@ -101,7 +101,6 @@ namespace Scout.Core.Export
                             if (surveyJson.Index == index)
                             {
                                 sortedSurveyJsonList.Add(surveyJson);
-                                break;
                             }
                         }
                         index++;

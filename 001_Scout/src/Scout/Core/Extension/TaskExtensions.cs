@@ -18,11 +18,11 @@ namespace Scout.Core.Extension
                 // thread-pool thread.
                 await task.ConfigureAwait(returnToCallingContext);
             }
-            // if the provided action is not null, catch and
-            // pass the thrown exception
-            catch (Exception ex) when (onException != null)
+            // catch the thrown exception and pass it
+            // to the provided action, if any
+            catch (Exception ex)
             {
-                onException(ex);
+                onException?.Invoke(ex);
             }
         }
     }

@@ -53,17 +53,24 @@ namespace Scout.Core.Itinerary
             Current.DesiredAccuracy = DESIRED_ACCURACY;
             // Zero minimum time and distance deliver every update. Throttling is done in
             // OnPositionReceived.
-            await Current.StartListeningAsync(TimeSpan.FromMilliseconds(0), 0, true, new ListenerSettings
+            try
             {
-                ActivityType = ActivityType.Other,
-                AllowBackgroundUpdates = true,
-                DeferLocationUpdates = true,
-                DeferralDistanceMeters = 0,
-                DeferralTime = TimeSpan.FromSeconds(1),
-                PauseLocationUpdatesAutomatically = false,
-                ListenForSignificantChanges = false
-            });
-            Current.PositionChanged += OnPositionReceived;
+                await Current.StartListeningAsync(TimeSpan.FromMilliseconds(0), 0, true, new ListenerSettings
+                {
+                    ActivityType = ActivityType.Other,
+                    AllowBackgroundUpdates = true,
+                    DeferLocationUpdates = true,
+                    DeferralDistanceMeters = 0,
+                    DeferralTime = TimeSpan.FromSeconds(1),
+                    PauseLocationUpdatesAutomatically = false,
+                    ListenForSignificantChanges = false
+                });
+                Current.PositionChanged += OnPositionReceived;
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine($"Error on start listening: {ex}");
+            }
         }
 
         private readonly ItineraryManager itineraryManager = new ItineraryManager();
@@ -107,6 +114,8 @@ namespace Scout.Core.Itinerary
 
             System.Console.WriteLine("Stoping positions listening");
 
+            // Removed first, so no fix is saved without ids and a later start adds it only once.
+            Current.PositionChanged -= OnPositionReceived;
             ItineraryId = null;
             TourId = null;
             await Current.StopListeningAsync();

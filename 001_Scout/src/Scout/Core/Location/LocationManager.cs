@@ -60,8 +60,8 @@ namespace Scout.Core.Location
                     double? accuracy = location.Accuracy;
                     if (accuracy != null)
                     {
-                        // The OK threshold is below 1000 m on iOS and below 500 m elsewhere. For
-                        // example, 700 m is OK on iOS but ACCURACY_LOW on Android.
+                        // The ACCURACY_HIGH threshold is below 1000 m on iOS and below 500 m elsewhere. For
+                        // example, 700 m is ACCURACY_HIGH on iOS but ACCURACY_LOW on Android.
                         if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
                         {
                             emitter.OnNext((double)accuracy < 1000 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);

@@ -172,16 +172,14 @@ namespace Scout.Ui.Survey {
                 status = await Permissions.RequestAsync<Permissions.Camera>();
                 if (status != PermissionStatus.Granted) {
                     isBusy = false;
-                    // Choosing "Paramètres" does not return. It opens the settings and then
-                    // continues into the Android storage check and the photo flow, even though
-                    // camera permission is still not granted at this point.
+                    // Choosing "Paramètres" opens the settings and ends the flow, since camera
+                    // permission is still not granted at this point.
                     if (await this.DisplayAlert("Permission requise",
                         "L'application a besoin d'accéder à la caméra de votre téléphone pour ajouter une photo au relevé.",
                         "Paramètres", "Plus tard")) {
                         AppInfo.ShowSettingsUI();
-                    } else {
-                        return;
                     }
+                    return;
                 }
             }
 
@@ -195,9 +193,8 @@ namespace Scout.Ui.Survey {
                             "L'application a besoin d'accéder au stockage de votre téléphone pour ajouter une photo au relevé.",
                             "Paramètres", "Plus tard")) {
                             AppInfo.ShowSettingsUI();
-                        } else {
-                            return;
                         }
+                        return;
                     }
                 }
             }
@@ -284,9 +281,8 @@ namespace Scout.Ui.Survey {
                         "L'application a besoin d'accéder à la galerie de votre téléphone pour ajouter une photo au relevé.",
                         "Paramètres", "Plus tard")) {
                         AppInfo.ShowSettingsUI();
-                    } else {
-                        return;
                     }
+                    return;
                 }
             }
 
@@ -300,9 +296,8 @@ namespace Scout.Ui.Survey {
                             "L'application a besoin d'accéder au stockage de votre téléphone pour ajouter une photo au relevé.",
                             "Paramètres", "Plus tard")) {
                             AppInfo.ShowSettingsUI();
-                        } else {
-                            return;
                         }
+                        return;
                     }
                 }
             }
@@ -507,14 +502,15 @@ namespace Scout.Ui.Survey {
 
         private void CreateSurvey(bool backToHome) {
             
-            // The work-list values are read first and passed into CreateSurvey. The completion
-            // callback then clears them, so the next survey starts with an empty work list.
+            // The work-list values are read first and passed into CreateSurvey. Once the survey
+            // and tour are saved they are cleared, so the next survey starts with an empty work list.
             _workListManager.LoadAllValueElementsWorkList().SubscribeOn(RxApp.TaskpoolScheduler)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(valuesElementWorkList=>{
                surveyManager.CreateSurvey(_tourId, counter, photoName, commentText, recordName, location, direction, valuesElementWorkList.ToList())
                     .SelectMany(surveyId => tourManager.LoadTour(_tourId))
                     .SelectMany(tourEntity => tourManager.SaveTour(tourEntity))
+                    .SelectMany(_ => _workListManager.DeleteAllValueElementWorkList())
                     .SubscribeOn(RxApp.TaskpoolScheduler)
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Subscribe(rowId => {
@@ -543,7 +539,11 @@ namespace Scout.Ui.Survey {
                             this.DisplayAlert(AppInfo.Name, throwable.Message, "Ok");
                         })
                     .DisposeWith(disposables);
-            }, () => { _workListManager.DeleteAllValueElementWorkList();}).DisposeWith(disposables);
+            },
+                throwable => {
+                    DependencyService.Get<ICrashlyticsHelper>().TrackException(throwable);
+                    this.DisplayAlert(AppInfo.Name, throwable.Message, "Ok");
+                }).DisposeWith(disposables);
             
 
         }

@@ -278,10 +278,7 @@ namespace Scout.Ui.Survey
                     {
                         AppInfo.ShowSettingsUI();
                     }
-                    else
-                    {
-                        return;
-                    }
+                    return;
                 }
             }
 
@@ -301,16 +298,16 @@ namespace Scout.Ui.Survey
                 btnRecord.Text = "00:00";
                 btnRecord.ImageSource = "stop_record";
 
-                // Interval emits 0 first, one second after start, so the label lags the real
-                // duration by one second; for example, after 75 ticks it shows 01:14.
+                // Interval emits 0 first, one second after start, so the label shows the tick
+                // count plus one; for example, after 75 ticks it shows 01:15.
                 Observable.Interval(TimeSpan.FromSeconds(1))
                     .SubscribeOn(RxApp.TaskpoolScheduler)
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Subscribe(timer =>
                         {
-                            // Minutes and seconds come from the tick count, for example 125
+                            // Minutes and seconds come from the seconds recorded, for example 125
                             // becomes 02:05.
-                            btnRecord.Text = String.Format("{0:00}:{1:00}", Math.Floor(Convert.ToDouble(timer) / 60), timer % 60);
+                            btnRecord.Text = String.Format("{0:00}:{1:00}", Math.Floor(Convert.ToDouble(timer + 1) / 60), (timer + 1) % 60);
                         },
                         throwable =>
                         {

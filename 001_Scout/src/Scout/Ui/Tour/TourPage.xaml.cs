@@ -27,8 +27,8 @@ namespace Scout.Ui.Tour
         private readonly WorkListManager _workListManager = new WorkListManager();
 
         /// <summary>
-        /// Null until the first LoadTour emission arrives, so the toolbar and button handlers
-        /// assume the load has finished before they run.
+        /// Null until the first LoadTour emission arrives; share and export do nothing until then,
+        /// while the other handlers assume the load has finished before they run.
         /// </summary>
         private TourEntity tour;
         private bool _dejaAffiche;
@@ -105,6 +105,8 @@ namespace Scout.Ui.Tour
         /// </summary>
         private async void ShareOrExport(bool onlyExport)
         {
+            if(tour == null) return;
+
             // A MinValue update date is how the page tells a visit with no survey; such a visit is
             // neither shared nor exported.
             if(tour.UpdatedDate == DateTime.MinValue)
@@ -131,13 +133,11 @@ namespace Scout.Ui.Tour
                                                          "Paramètres",
                                                          "Plus tard");
 
-                        // Choosing settings does not stop the flow: archiving still starts right
-                        // after the settings screen is opened, while the permission is still
-                        // missing.
+                        // Choosing settings opens the settings screen and ends the flow, since the
+                        // permission is still missing.
                         if(status)
                             AppInfo.ShowSettingsUI();
-                        else
-                            return;
+                        return;
                     }
                 }
             }
@@ -325,13 +325,16 @@ namespace Scout.Ui.Tour
             {
                 updatedDate.Text = $"Dernière modif. {tourEntity.UpdatedDate}";
                 updatedDate.IsVisible = true;
+                createdDate.VerticalOptions = LayoutOptions.End;
+                createdDate.VerticalTextAlignment = TextAlignment.Start;
+                createdDate.Margin = new Thickness(0, 0, 0, 5);
                 btnNewSurvey.Text = "CONTINUER LA VISITE";
             }
             else
             {
                 // Without an update date the created date is centred in its 50-unit row instead of
-                // sitting at the bottom with a margin; these changes are never undone if the visit
-                // later gets a date.
+                // sitting at the bottom with a margin; the branch above puts it back once the visit
+                // gets a date.
                 createdDate.VerticalOptions = LayoutOptions.Center;
                 createdDate.VerticalTextAlignment = TextAlignment.Center;
                 createdDate.Margin = new Thickness(0);

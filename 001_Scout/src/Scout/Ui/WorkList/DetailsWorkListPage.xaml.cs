@@ -142,6 +142,10 @@ namespace Scout.Ui.WorkList
                     // The list is assigned once, after both passes finish, so the ListView never
                     // shows items without their sub-items.
                     listViewItems.ItemsSource = listeItemsDisplay;
+                }, throwable =>
+                {
+                    DependencyService.Get<ICrashlyticsHelper>().TrackException(throwable);
+                    DisplayAlert(AppInfo.Name, throwable.Message, "Ok");
                 })
                 .DisposeWith(disposables);
         }

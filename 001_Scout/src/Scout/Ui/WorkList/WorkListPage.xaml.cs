@@ -103,9 +103,14 @@ namespace Scout.Ui.WorkList
                     return;
                 }
 
-                var streamReader = new System.IO.StreamReader(file.FilePath, Encoding.UTF8);
-                string json = streamReader.ReadToEnd();
-                var workListJSON = JsonConvert.DeserializeObject<WorkListJSON>(json);
+                string json;
+                using (var streamReader = new System.IO.StreamReader(file.FilePath, Encoding.UTF8))
+                {
+                    json = streamReader.ReadToEnd();
+                }
+                // An empty file gives no work list and is refused like any other unreadable file.
+                var workListJSON = JsonConvert.DeserializeObject<WorkListJSON>(json)
+                    ?? throw new JsonSerializationException("The file holds no work list.");
 
                 _workListManager.LoadAllWorkList()
                 .SubscribeOn(RxApp.TaskpoolScheduler)
@@ -161,7 +166,11 @@ namespace Scout.Ui.WorkList
                                         }).DisposeWith(disposables);
                             }
                         })
-                        .Subscribe(_ => LoadData()).DisposeWith(disposables);
+                        .Subscribe(_ => LoadData(), throwable =>
+                        {
+                            DependencyService.Get<ICrashlyticsHelper>().TrackException(throwable);
+                            DisplayAlert(AppInfo.Name, throwable.Message, "Ok");
+                        }).DisposeWith(disposables);
 
                 }).DisposeWith(disposables);
             }
