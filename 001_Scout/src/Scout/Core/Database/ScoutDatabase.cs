@@ -1,5 +1,4 @@
 using Scout.Core.File;
-using Scout.Core.Extension;
 using Scout.Logic.Itinerary;
 using Scout.Logic.Survey;
 using Scout.Logic.Tour;
