@@ -98,7 +98,7 @@ namespace Scout.Droid.DependencyServices
         /// <summary>
         /// Asks the media scanner to index a path so it becomes visible to other apps.
         /// </summary>
-        public void AllowMediaScann(string path)
+        public void AllowMediaScan(string path)
         {
             // Indexation du fichier
             MediaScannerConnection.ScanFile(CrossCurrentActivity.Current.Activity, new string[] { path }, null, null);

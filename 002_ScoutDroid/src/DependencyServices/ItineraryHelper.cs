@@ -20,7 +20,7 @@ namespace Scout.Droid.DependencyServices
         /// StopService on the explicit intent triggers OnDestroy, which stops tracking; the stop
         /// action on it is not read here.
         /// </summary>
-        public void StopItinierary()
+        public void StopItinerary()
         {
             CrossCurrentActivity.Current.Activity?.StopService(ItineraryService.PrepareToStopService(CrossCurrentActivity.Current.Activity));
         }

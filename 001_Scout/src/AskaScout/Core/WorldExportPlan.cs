@@ -109,12 +109,12 @@ public sealed class WorldExportPlan
         var bestArea = float.MaxValue;
         for (var i = 0; i < islands.Count; i++)
         {
-            var the = islands[i];
-            var candidateArea = the.Width * the.Height;
+            var island = islands[i];
+            var candidateArea = island.Width * island.Height;
             // The smallest rectangle that holds the point wins, so nested or overlapping islands
             // resolve to the tightest one. Because the comparison is strict, a tie keeps the
             // earlier index.
-            if (the.Contains(startX, startZ) && candidateArea < bestArea)
+            if (island.Contains(startX, startZ) && candidateArea < bestArea)
             {
                 best = i;
                 bestArea = candidateArea;

@@ -24,7 +24,7 @@ namespace Scout.Core.Audio
             };
 
             this.player = new AudioPlayer();
-            this.player.FinishedPlaying += SetOnPlayerFinihedListerner;
+            this.player.FinishedPlaying += SetOnPlayerFinishedListener;
         }
 
         public bool IsRecording { get; private set; }
@@ -117,7 +117,7 @@ namespace Scout.Core.Audio
             }
         }
 
-        public void SetOnPlayerFinihedListerner(object sender, EventArgs e)
+        public void SetOnPlayerFinishedListener(object sender, EventArgs e)
         {
             this.IsPlaying = false;
         }

@@ -37,9 +37,9 @@ namespace Scout.Core.File
         {
             DependencyService.Get<IFileHelper>().CopyFile(source, destination, true);
         }
-        public static void ScannDir(string path)
+        public static void ScanDir(string path)
         {
-            DependencyService.Get<IFileHelper>().AllowMediaScann(path);
+            DependencyService.Get<IFileHelper>().AllowMediaScan(path);
         }
 
         public static void AddToDownloadsFiles(string filePath, string subDirectory)

@@ -10,11 +10,9 @@ namespace Scout.Core.File {
         /// </summary>
         void AddToDownloadsFiles(string filePath, string subDirectory);
         /// <summary>
-        /// Makes the file or folder at the given path visible to the platform's media scanner. The
-        /// name is kept as spelled because implementations bind to it, and renaming it here breaks
-        /// every one of them.
+        /// Makes the file or folder at the given path visible to the platform's media scanner.
         /// </summary>
-        void AllowMediaScann(string path);
+        void AllowMediaScan(string path);
 
         #region getDirPath
         /// <summary>

@@ -11,8 +11,8 @@ namespace Scout.Core.Itinerary {
         void StartItinerary(string itineraryId, string tourId);
 
         /// <summary>
-        /// Stops the itinierary.
+        /// Stops the itinerary.
         /// </summary>
-        void StopItinierary();
+        void StopItinerary();
     }
 }

@@ -83,14 +83,14 @@ namespace Scout.Core.Itinerary
                 // Updated for every accepted fix, including those not saved.
                 LastKnownLocation = new Xamarin.Essentials.Location()
                 { Latitude = e.Position.Latitude, Longitude = e.Position.Longitude, Altitude = e.Position.Altitude };
-                DateTime mes = DateTime.Now;
+                DateTime now = DateTime.Now;
                 // Saves at most one point per second of local clock time and skips repeats of the
                 // same fix timestamp. For example, accepted fixes at 0.2 s and 0.8 s give one
                 // saved point.
-                if (Math.Abs((savedDate - mes).TotalSeconds) >= 1 && savedTimestamp != e.Position.Timestamp)
+                if (Math.Abs((savedDate - now).TotalSeconds) >= 1 && savedTimestamp != e.Position.Timestamp)
                 {
                     System.Console.WriteLine($"Location from geolocat : {e.Position.Latitude}, {e.Position.Longitude}, {e.Position.Timestamp}");
-                    savedDate = mes;
+                    savedDate = now;
                     savedTimestamp = e.Position.Timestamp;
 
                     // The stored date is the local receipt time held in savedDate.

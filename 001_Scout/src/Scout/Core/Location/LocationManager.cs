@@ -45,9 +45,9 @@ namespace Scout.Core.Location
         {
             // Emits exactly one GpsStatus and then completes. Each subscription starts a new
             // location request.
-            return System.Reactive.Linq.Observable.Create((System.IObserver<GpsStatus> emitter) => Startup(emitter));
+            return System.Reactive.Linq.Observable.Create((System.IObserver<GpsStatus> emitter) => EmitGpsStatus(emitter));
         }
-        async System.Threading.Tasks.Task Startup(System.IObserver<GpsStatus> emitter)
+        async System.Threading.Tasks.Task EmitGpsStatus(System.IObserver<GpsStatus> emitter)
         {
             try
             {

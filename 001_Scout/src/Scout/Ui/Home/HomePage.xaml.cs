@@ -30,7 +30,7 @@ namespace Scout.Ui.Home
             Title = "Liste des visites";
             // The compass notice row is visible only when the device reports no compass support.
             compass.IsVisible = !DependencyService.Get<ICompassHelper>().IsFeatureSupported();
-            tiSettings.Clicked += OnToolbarSettingsClickedAsync;
+            tiSettings.Clicked += OnToolbarSettingsClicked;
             btnNewTour.Clicked += OnNewTourClicked;
             listView.ItemSelected += OnTourSelected;
             btnInfosGPS.Clicked += BtnInfosGPS_Clicked;
@@ -41,7 +41,7 @@ namespace Scout.Ui.Home
             await DisplayAlert(TitreInfosGeolocalisation, MessageInfosGeolocalisation, "Ok");
         }
 
-        private void OnToolbarSettingsClickedAsync(object sender, EventArgs e)
+        private void OnToolbarSettingsClicked(object sender, EventArgs e)
         {         
             Navigation.PushAsync(new SettingsPage());
         }

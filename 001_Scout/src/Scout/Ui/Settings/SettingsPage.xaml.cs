@@ -16,9 +16,9 @@ namespace Scout.Ui.Settings
         /// These strings are both the action-sheet buttons and the switch case labels, so the
         /// chosen text is matched against them. They must stay constants and distinct.
         /// </summary>
-        const string HIGH_RESOULTION = "Haute";
-        const string MEDIUM_RESOULTION = "Moyenne";
-        const string LOW_RESOULTION = "Basse";
+        const string HIGH_RESOLUTION = "Haute";
+        const string MEDIUM_RESOLUTION = "Moyenne";
+        const string LOW_RESOLUTION = "Basse";
 
         const string QUALITY_100 = "100%";
         const string QUALITY_90 = "90%";
@@ -70,13 +70,13 @@ namespace Scout.Ui.Settings
             switch (PreferencesManager.PhotoResolution.ToEnum<PhotoSize>())
             {
                 case PhotoSize.Full:
-                    resolutionLabel.Text = HIGH_RESOULTION;
+                    resolutionLabel.Text = HIGH_RESOLUTION;
                     break;
                 case PhotoSize.Large:
-                    resolutionLabel.Text = MEDIUM_RESOULTION;
+                    resolutionLabel.Text = MEDIUM_RESOLUTION;
                     break;
                 case PhotoSize.Medium:
-                    resolutionLabel.Text = LOW_RESOULTION;
+                    resolutionLabel.Text = LOW_RESOLUTION;
                     break;
             }
         }
@@ -85,17 +85,17 @@ namespace Scout.Ui.Settings
         {
             // Cancel or dismissing the sheet returns text that matches no case, so the stored
             // preference is kept.
-            var action = await DisplayActionSheet("Résolution des photos :", "Annuler", default, HIGH_RESOULTION, MEDIUM_RESOULTION, LOW_RESOULTION);
+            var action = await DisplayActionSheet("Résolution des photos :", "Annuler", default, HIGH_RESOLUTION, MEDIUM_RESOLUTION, LOW_RESOLUTION);
 
             switch (action)
             {
-                case HIGH_RESOULTION:
+                case HIGH_RESOLUTION:
                     PreferencesManager.PhotoResolution = (int)PhotoSize.Full;
                     break;
-                case MEDIUM_RESOULTION:
+                case MEDIUM_RESOLUTION:
                     PreferencesManager.PhotoResolution = (int)PhotoSize.Large;
                     break;
-                case LOW_RESOULTION:
+                case LOW_RESOLUTION:
                     PreferencesManager.PhotoResolution = (int)PhotoSize.Medium;
                     break;
             }

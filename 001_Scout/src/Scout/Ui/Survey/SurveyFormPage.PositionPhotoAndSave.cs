@@ -52,7 +52,7 @@ namespace Scout.Ui.Survey {
                     }
                 case Device.Android: {
                         // Stop Foreground service to disable our location background service
-                        DependencyService.Get<IItineraryHelper>().StopItinierary();
+                        DependencyService.Get<IItineraryHelper>().StopItinerary();
                         break;
                     }
             }
@@ -379,7 +379,7 @@ namespace Scout.Ui.Survey {
                         // EXIF stores latitude and longitude as positive magnitudes, so the sign
                         // comes from the reference letter: "N" or "E" keeps it positive, anything
                         // else negates it. For example, 48.85 with ref "S" becomes -48.85.
-                        var longitude = new XLocation {
+                        var photoLocation = new XLocation {
                             Latitude = (reader.GetLatitudeRef() == "N" ? 1 : -1) * reader.GetLatitude().Value,
                             Longitude = (reader.GetLongitudeRef() == "E" ? 1 : -1) * reader.GetLongitude().Value
                         };
@@ -388,10 +388,10 @@ namespace Scout.Ui.Survey {
                         // reference is 255, Altitude is left null, and UpdatePosition then shows
                         // "---m".
                         if (altitudeRef != 255) {
-                            longitude.Altitude = (altitudeRef == 0 ? 1 : -1) * reader.GetAltitude().Value;
+                            photoLocation.Altitude = (altitudeRef == 0 ? 1 : -1) * reader.GetAltitude().Value;
                         }
 
-                        UpdatePosition(longitude);
+                        UpdatePosition(photoLocation);
                     } else if (ItineraryTracker.Instance.LastKnownLocation != null) {
                         // No GPS data from photo, take last known location
                         UpdatePosition(ItineraryTracker.Instance.LastKnownLocation);

@@ -32,8 +32,8 @@ namespace Scout.Ui.Survey
         private readonly WorkListManager _workListManager;
 
         private string _workListId;
-        private Dictionary<string, string> _dictionary_IdElement_LabelELement;
-        private Dictionary<string, string> _dictionary_IdElement_LabelELementEtLabelSousElement;
+        private Dictionary<string, string> _dictionary_IdElement_LabelElement;
+        private Dictionary<string, string> _dictionary_IdElement_LabelElementEtLabelSousElement;
 
         private readonly string _tourId;
         private string photoName, commentText, recordName;
@@ -57,8 +57,8 @@ namespace Scout.Ui.Survey
 
             _tourId = tourId;
             _workListId = null;
-            _dictionary_IdElement_LabelELement = new Dictionary<string, string>();
-            _dictionary_IdElement_LabelELementEtLabelSousElement = new Dictionary<string, string>();
+            _dictionary_IdElement_LabelElement = new Dictionary<string, string>();
+            _dictionary_IdElement_LabelElementEtLabelSousElement = new Dictionary<string, string>();
 
             LoadSurveyCounter(tourId);
 
@@ -473,10 +473,10 @@ namespace Scout.Ui.Survey
                         {
                             // Dictionary.Add throws on a repeated id, so the element ids must be
                             // unique and this method must run only once for each page.
-                            _dictionary_IdElement_LabelELement.Add(element.Id, element.Label);
+                            _dictionary_IdElement_LabelElement.Add(element.Id, element.Label);
                             if (element.IdParent == null)
                             {
-                                _dictionary_IdElement_LabelELementEtLabelSousElement.Add(element.Id, element.Label);
+                                _dictionary_IdElement_LabelElementEtLabelSousElement.Add(element.Id, element.Label);
                             }
                             return element;
                         })
@@ -486,9 +486,9 @@ namespace Scout.Ui.Survey
                         {
                             // A child gets "parent / child" only when its parent is top level;
                             // deeper elements are not in the path map and are skipped later.
-                            if (element.IdParent != null && _dictionary_IdElement_LabelELementEtLabelSousElement.ContainsKey(element.IdParent))
+                            if (element.IdParent != null && _dictionary_IdElement_LabelElementEtLabelSousElement.ContainsKey(element.IdParent))
                             {
-                                _dictionary_IdElement_LabelELementEtLabelSousElement.Add(element.Id, _dictionary_IdElement_LabelELementEtLabelSousElement[element.IdParent] + " / " + element.Label);
+                                _dictionary_IdElement_LabelElementEtLabelSousElement.Add(element.Id, _dictionary_IdElement_LabelElementEtLabelSousElement[element.IdParent] + " / " + element.Label);
                             }
                             return element;
                         })
@@ -517,9 +517,9 @@ namespace Scout.Ui.Survey
                     .Select(valueElement =>
                     {
                         // Values whose element is not in the path map are left out of the label.
-                        if (_dictionary_IdElement_LabelELementEtLabelSousElement.ContainsKey(valueElement.IdElement))
+                        if (_dictionary_IdElement_LabelElementEtLabelSousElement.ContainsKey(valueElement.IdElement))
                         {
-                            chaine = chaine + _dictionary_IdElement_LabelELementEtLabelSousElement[valueElement.IdElement] + "\r\n";
+                            chaine = chaine + _dictionary_IdElement_LabelElementEtLabelSousElement[valueElement.IdElement] + "\r\n";
                         }
 
                         return valueElement;
@@ -550,7 +550,7 @@ namespace Scout.Ui.Survey
             // Disabling input first stops a quick second tap from pushing the modal page twice.
             grilleWorkList.InputTransparent = true;
 
-            await Navigation.PushModalAsync(new SurveyWorkListItemPage(_workListId, null, _dictionary_IdElement_LabelELement));
+            await Navigation.PushModalAsync(new SurveyWorkListItemPage(_workListId, null, _dictionary_IdElement_LabelElement));
         }
 
         private async System.Threading.Tasks.Task<int> GetNumberOfElementsWorkList()
