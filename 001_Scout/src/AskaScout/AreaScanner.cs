@@ -39,7 +39,7 @@ public class AreaScanner : MonoBehaviour
     /// so later scans retry it.
     /// </summary>
     private readonly HashSet<int> _processed = [];
-    private AskaScout.Core.DiscoveryNotificationGate _gate;
+    private DiscoveryNotificationGate _gate;
     private GameDiscovery _discovery;
     private bool _unresolvedLogged;
     private bool _markersRefreshed;
@@ -58,7 +58,7 @@ public class AreaScanner : MonoBehaviour
         _attachTime = UnityEngine.Time.time;
         // The gate and the discovery object share the attach time, and the discovery object uses
         // the same gate.
-        _gate = new AskaScout.Core.DiscoveryNotificationGate(_attachTime);
+        _gate = new DiscoveryNotificationGate(_attachTime);
         _discovery = new GameDiscovery(_gate);
         FishingGroundRepair.Reset();
         WorldExport.ResetForWorld();

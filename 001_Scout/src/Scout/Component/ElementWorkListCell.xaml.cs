@@ -9,7 +9,7 @@ namespace Scout.Component
         public event EventHandler OnCheckStateChanged;
 
         public static readonly BindableProperty LabelProperty =
-            BindableProperty.Create(nameof(Label), typeof(string), typeof(WorkListCell),
+            BindableProperty.Create(nameof(Label), typeof(string), typeof(ElementWorkListCell),
             default(string));
 
         public string Label
@@ -19,7 +19,7 @@ namespace Scout.Component
         }
 
         public static readonly BindableProperty LabelValeurProperty =
-            BindableProperty.Create(nameof(LabelValeur), typeof(string), typeof(WorkListCell),
+            BindableProperty.Create(nameof(LabelValeur), typeof(string), typeof(ElementWorkListCell),
             default(string));
 
         public string LabelValeur
@@ -29,7 +29,7 @@ namespace Scout.Component
         }
 
         public static readonly BindableProperty IdElementWorkListProperty =
-            BindableProperty.Create(nameof(IdElementWorkList), typeof(string), typeof(WorkListCell),
+            BindableProperty.Create(nameof(IdElementWorkList), typeof(string), typeof(ElementWorkListCell),
             default(string));
 
         public string IdElementWorkList
@@ -39,7 +39,7 @@ namespace Scout.Component
         }
 
         public static readonly BindableProperty IsCheckedProperty =
-            BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(WorkListCell), default(bool));
+            BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(ElementWorkListCell), default(bool));
 
         public bool IsChecked
         {
@@ -48,7 +48,7 @@ namespace Scout.Component
         }
 
         public static readonly BindableProperty HasSubItemsProperty =
-            BindableProperty.Create(nameof(HasSubItems), typeof(bool), typeof(WorkListCell), default(bool));
+            BindableProperty.Create(nameof(HasSubItems), typeof(bool), typeof(ElementWorkListCell), default(bool));
 
         public bool HasSubItems
         {

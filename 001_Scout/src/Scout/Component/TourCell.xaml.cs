@@ -1,15 +1,14 @@
-namespace Scout.Component {
-    using Xamarin.Forms;
-    using Xamarin.Forms.Xaml;
-    
-    
-    public partial class TourCell : global::Xamarin.Forms.ContentView {
+using System;
+using Xamarin.Forms;
 
-        public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create("ImageSource", typeof(string), typeof(TourCell), default(string), BindingMode.OneWay, null, null, null, null, null);
-        public static readonly BindableProperty NameProperty = BindableProperty.Create("Name", typeof(string), typeof(TourCell), default(string), BindingMode.OneWay, null, null, null, null, null);
-        public static readonly BindableProperty OperatorProperty = BindableProperty.Create("Operator", typeof(string), typeof(TourCell), default(string), BindingMode.OneWay, null, null, null, null, null);
-        public static readonly BindableProperty CreatedDateProperty = BindableProperty.Create("CreatedDate", typeof(System.DateTime), typeof(TourCell), default(System.DateTime), BindingMode.OneWay, null, null, null, null, null);
-        public static readonly BindableProperty UpdatedDateProperty = BindableProperty.Create("UpdatedDate", typeof(System.DateTime), typeof(TourCell), default(System.DateTime), BindingMode.OneWay, null, null, null, null, null);
+namespace Scout.Component {
+    public partial class TourCell : ContentView {
+
+        public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create(nameof(ImageSource), typeof(string), typeof(TourCell), default(string));
+        public static readonly BindableProperty NameProperty = BindableProperty.Create(nameof(Name), typeof(string), typeof(TourCell), default(string));
+        public static readonly BindableProperty OperatorProperty = BindableProperty.Create(nameof(Operator), typeof(string), typeof(TourCell), default(string));
+        public static readonly BindableProperty CreatedDateProperty = BindableProperty.Create(nameof(CreatedDate), typeof(DateTime), typeof(TourCell), default(DateTime));
+        public static readonly BindableProperty UpdatedDateProperty = BindableProperty.Create(nameof(UpdatedDate), typeof(DateTime), typeof(TourCell), default(DateTime));
 
         public TourCell() {
             InitializeComponent();
@@ -17,52 +16,52 @@ namespace Scout.Component {
 
         public string ImageSource {
             get {
-                return ((string)(GetValue(TourCell.ImageSourceProperty)));
+                return (string)GetValue(ImageSourceProperty);
             }
             set {
-                SetValue(TourCell.ImageSourceProperty, value);
+                SetValue(ImageSourceProperty, value);
             }
         }
         
         public string Name {
             get {
-                return ((string)(GetValue(TourCell.NameProperty)));
+                return (string)GetValue(NameProperty);
             }
             set {
-                SetValue(TourCell.NameProperty, value);
+                SetValue(NameProperty, value);
             }
         }
 
         public string Operator {
             get {
-                return ((string)(GetValue(TourCell.OperatorProperty)));
+                return (string)GetValue(OperatorProperty);
             }
             set {
-                SetValue(TourCell.OperatorProperty, value);
+                SetValue(OperatorProperty, value);
             }
         }
     
-        public System.DateTime CreatedDate
+        public DateTime CreatedDate
         {
             get
             {
-                return ((System.DateTime)(GetValue(TourCell.CreatedDateProperty)));
+                return (DateTime)GetValue(CreatedDateProperty);
             }
             set
             {
-                SetValue(TourCell.CreatedDateProperty, value);
+                SetValue(CreatedDateProperty, value);
             }
         }
 
-        public System.DateTime UpdatedDate
+        public DateTime UpdatedDate
         {
             get
             {
-                return ((System.DateTime)(GetValue(TourCell.UpdatedDateProperty)));
+                return (DateTime)GetValue(UpdatedDateProperty);
             }
             set
             {
-                SetValue(TourCell.UpdatedDateProperty, value);
+                SetValue(UpdatedDateProperty, value);
             }
         }
 
@@ -73,25 +72,25 @@ namespace Scout.Component {
         /// </summary>
         protected override void OnBindingContextChanged() {
             base.OnBindingContextChanged();
-            if ((this.BindingContext != null)) {
+            if (BindingContext != null) {
                 // The string becomes an image through ImageSource's implicit conversion from
                 // string.
-                this.image.Source = ((Xamarin.Forms.ImageSource)(this.ImageSource));
+                image.Source = ImageSource;
                 // A null or empty value falls back to the placeholder text.
-                this.tourName.Text = (string.IsNullOrEmpty(this.Name) ? "Visite" : this.Name);
-                this.operatorName.Text = (string.IsNullOrEmpty(this.Operator) ? "Nom de l'opérateur" : this.Operator);
+                tourName.Text = string.IsNullOrEmpty(Name) ? "Visite" : Name;
+                operatorName.Text = string.IsNullOrEmpty(Operator) ? "Nom de l'opérateur" : Operator;
                 // UpdatedDate defaults to DateTime.MinValue, so an unset value means the visit was
                 // never changed, and the creation date is shown instead. If CreatedDate is also
                 // unset, MinValue itself is shown.
-                if (UpdatedDate != System.DateTime.MinValue)
+                if (UpdatedDate != DateTime.MinValue)
                 {
                     // The date uses DateTime's default formatting in the current culture, time
                     // included.
-                    this.date.Text = $"Dernière modif. {this.UpdatedDate}";
+                    date.Text = $"Dernière modif. {UpdatedDate}";
                 }
                 else
                 {
-                    this.date.Text = $"Créée le {this.CreatedDate}";
+                    date.Text = $"Créée le {CreatedDate}";
                 }
             }
         }

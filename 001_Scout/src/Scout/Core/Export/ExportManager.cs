@@ -88,7 +88,7 @@ namespace Scout.Core.Export
                 .ToList()
                 .Select(surveysJSON =>
                 {
-                    var sortedSurveyJsonList = new List<Logic.Survey.SurveyJSON>();
+                    var sortedSurveyJsonList = new List<SurveyJSON>();
                     var index = 0;
                     // Orders entries by Index by scanning for 0, 1, 2 and so on, and takes every
                     // entry found for each index. Example: indexes 2, 0, 1 are written as 0,

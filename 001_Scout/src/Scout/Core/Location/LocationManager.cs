@@ -4,6 +4,7 @@ using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 using static Plugin.Geolocator.CrossGeolocator;
 using static ReactiveUI.RxApp;
@@ -23,8 +24,8 @@ namespace Scout.Core.Location
         {
         }
 
-        private static readonly System.Lazy<LocationManager> lazy =
-            new System.Lazy<LocationManager>(() => new LocationManager());
+        private static readonly Lazy<LocationManager> lazy =
+            new Lazy<LocationManager>(() => new LocationManager());
 
 
         public static LocationManager Instance { get { return lazy.Value; } }
@@ -45,9 +46,9 @@ namespace Scout.Core.Location
         {
             // Emits exactly one GpsStatus and then completes. Each subscription starts a new
             // location request.
-            return System.Reactive.Linq.Observable.Create((System.IObserver<GpsStatus> emitter) => EmitGpsStatus(emitter));
+            return Observable.Create((IObserver<GpsStatus> emitter) => EmitGpsStatus(emitter));
         }
-        async System.Threading.Tasks.Task EmitGpsStatus(System.IObserver<GpsStatus> emitter)
+        async Task EmitGpsStatus(IObserver<GpsStatus> emitter)
         {
             try
             {
@@ -64,11 +65,11 @@ namespace Scout.Core.Location
                         // example, 700 m is ACCURACY_HIGH on iOS but ACCURACY_LOW on Android.
                         if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
                         {
-                            emitter.OnNext((double)accuracy < 1000 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
+                            emitter.OnNext(accuracy < 1000 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
                         }
                         else
                         {
-                            emitter.OnNext((double)accuracy < 500 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
+                            emitter.OnNext(accuracy < 500 ? GpsStatus.ACCURACY_HIGH : GpsStatus.ACCURACY_LOW);
                         }
                     }
                     else
@@ -106,14 +107,14 @@ namespace Scout.Core.Location
         /// Is gps Enabled
         /// </summary>
         /// <returns>boolean</returns>
-        public async System.Threading.Tasks.Task<bool> IsGpsEnabled()
+        public async Task<bool> IsGpsEnabled()
         {
 
             // The 100 ms timeout makes this a quick probe. Only FeatureNotEnabledException yields
             // false; a timeout or any other error still counts as enabled.
             try
             {
-                Xamarin.Essentials.Location location = await Xamarin.Essentials.Geolocation.GetLocationAsync(
+                await Xamarin.Essentials.Geolocation.GetLocationAsync(
                 new GeolocationRequest
                 {
                     Timeout = TimeSpan.FromMilliseconds(100)
@@ -139,7 +140,7 @@ namespace Scout.Core.Location
         {
             // Checks LocationAlways first and prompts the user only when it is not already
             // granted. Subscription happens on the main thread.
-            return System.Reactive.Linq.Observable.Create(async (System.IObserver<bool> emitter) =>
+            return Observable.Create(async (IObserver<bool> emitter) =>
             {
                 try
                 {

@@ -121,7 +121,7 @@ namespace Scout.Logic.WorkList
                               break;
                           }
                       }
-                      if (existValueInDb == true) { // The value already exists in database
+                      if (existValueInDb) { // The value already exists in database
                           if(element.Value == true.ToString()) // The value has to be updated
                           {
                               // Fire-and-forget: the returned count is emitted before these writes
@@ -145,7 +145,7 @@ namespace Scout.Logic.WorkList
                   return valuesElement;
               })
               .ToList() // Regroup results
-              .SelectMany(_ => Observable.Return<int>(nombreModifs)); // We return the number of values having been treated
+              .SelectMany(_ => Observable.Return(nombreModifs)); // We return the number of values having been treated
         }
 
         public IObservable<int> UpdateValueElementWorkList(string idElement, string idElementParent, string newValue) {
@@ -225,7 +225,7 @@ namespace Scout.Logic.WorkList
                     return elementWorkList;
                 })
                 .ToList()
-                .SelectMany(_ => Observable.Return<WorkListJSON>(workListJSON));
+                .SelectMany(_ => Observable.Return(workListJSON));
         }
     }
 }

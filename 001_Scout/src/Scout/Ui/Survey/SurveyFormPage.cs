@@ -67,7 +67,7 @@ namespace Scout.Ui.Survey
 
             CompassTracker.Instance.StartListening();
 
-            audioManager.OnPlayerFinished += new EventHandler(OnPlayerFinished);
+            audioManager.OnPlayerFinished += OnPlayerFinished;
 
             switch (Device.RuntimePlatform)
             {
@@ -229,7 +229,7 @@ namespace Scout.Ui.Survey
         {
             // Without a Dismiss callback the form is reset with an empty Location instead of the
             // current one.
-            PrepareUI(Dismiss == default(Action) ? new Location() : location);
+            PrepareUI(Dismiss == null ? new Location() : location);
 
             // The form closes after it has been reset, so the caller always finds a cleared form.
             OnBackButtonClicked();

@@ -19,7 +19,6 @@ namespace Scout.Ui.WorkList
         {
             InitializeComponent();
             NavigationPage.SetBackButtonTitle(this, string.Empty);
-            _workListManager = new WorkListManager();
             _workListId = workListId;
             // Not unsubscribed here; the handler lives as long as the page.
             tiDelete.Clicked += OnToolbarDeleteClicked;

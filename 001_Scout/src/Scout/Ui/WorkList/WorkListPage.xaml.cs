@@ -142,7 +142,7 @@ namespace Scout.Ui.WorkList
                                 bool hasSubElements = false;
                                 // A null or empty sub-element list both count as having no
                                 // sub-elements.
-                                if (element.ListeSousElements != null && element.ListeSousElements.Count() > 0)
+                                if (element.ListeSousElements != null && element.ListeSousElements.Count > 0)
                                 {
                                     hasSubElements = true;
                                 }
