@@ -16,7 +16,7 @@ namespace Scout.Droid.DependencyServices
             SensorManager? sensorManager = Application.Context.GetSystemService(Context.SensorService) as SensorManager;
 
             return sensorManager?.GetDefaultSensor(SensorType.Accelerometer) != null
-                && sensorManager?.GetDefaultSensor(SensorType.MagneticField) != null;
+                && sensorManager.GetDefaultSensor(SensorType.MagneticField) != null;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Scout.Droid.Services
         const string EXTRA_ITINERARY_ID = "ItineraryService.EXTRA_ITINERARY_ID";
         const string EXTRA_TOUR_ID = "ItineraryService.EXTRA_TOUR_ID";
 
-        const string ACTION_STOP = "ItineraryService.STOPACTION_STOP";
+        const string ACTION_STOP = "ItineraryService.ACTION_STOP";
 
         /// <summary>
         /// Fixed id so StartForeground always replaces the same ongoing notification instead of
@@ -61,7 +61,7 @@ namespace Scout.Droid.Services
 
             // Channels exist only from Android O; creation is skipped when the channel is already
             // registered, so settings the user changed on it are kept.
-            if (Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O
                 && notificationManager.GetNotificationChannel(NOTIFICATION_CHANNEL_ID) == null)
             {
                 NotificationChannel notificationChannel = new NotificationChannel(
