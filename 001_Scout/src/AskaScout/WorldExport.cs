@@ -848,8 +848,8 @@ namespace AskaScout
             for (int i = 0; i < prepared.Length; i++)
                 if (job.Icons[i].HasValue)
                     prepared[i] = job.Frames[i] == null
-                        ? IconImage.Resize(job.Icons[i].Value, 32)
-                        : IconImage.Framed(job.Icons[i].Value, 32, job.Frames[i].Value);
+                        ? IconImage.Resize(job.Icons[i].Value, WorldExportPlan.IconSize)
+                        : IconImage.Framed(job.Icons[i].Value, WorldExportPlan.IconSize, job.Frames[i].Value);
 
             foreach (int m in job.Order)
             {
