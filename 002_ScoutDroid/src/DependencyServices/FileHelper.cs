@@ -190,27 +190,7 @@ namespace Scout.Droid.DependencyServices
                 return string.Empty;
             }
 
-            string directoryPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), directory);
-
-            if (!System.IO.Directory.Exists(directoryPath))
-            {
-                System.IO.Directory.CreateDirectory(directoryPath);
-            }
-
-            string destinationFile = System.IO.Path.Combine(directoryPath, destinationFilename);
-
-            if (overwrite && System.IO.File.Exists(destinationFile))
-            {
-                System.IO.File.Delete(destinationFile);
-            }
-
-            using (System.IO.FileStream sourceStream = System.IO.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-            using (System.IO.FileStream destinationStream = new System.IO.FileStream(destinationFile, overwrite ? System.IO.FileMode.Create : System.IO.FileMode.CreateNew))
-            {
-                sourceStream.CopyTo(destinationStream);
-            }
-
-            return destinationFile;
+            return CopyFile(sourceFile, GetLocalFilePath(directory, destinationFilename), overwrite);
         }
 
         /// <summary>
